@@ -114,7 +114,7 @@ namespace MileRel
                     this.InstallationStatus = InstallationStates.INSTALLING;
 
                     CustomInstaller installer = new CustomInstaller(this);
-                    string deployManifestUriStr = "https://deploy.example/app/Dashboard.application";
+                    string deployManifestUriStr = System.Configuration.ConfigurationManager.AppSettings["DeployManifestUri"];
                     this.lblLog.Text = "\nDownloading application from: " + deployManifestUriStr + "\n";
                     installer.InstallApplication(deployManifestUriStr);
 
