@@ -78,11 +78,11 @@ namespace MileRel
             this.btnUninstall.TabIndex = 3;
             this.btnUninstall.Text = "Uninstall";
             this.btnUninstall.UseVisualStyleBackColor = true;
-            this.btnUninstall.Visible = false;
             this.btnUninstall.Click += new System.EventHandler(this.btnUninstall_Click);
             // 
             // timerUpdateGui
             // 
+            this.timerUpdateGui.Enabled = true;
             this.timerUpdateGui.Interval = 1000;
             this.timerUpdateGui.Tick += new System.EventHandler(this.timerUpdateGui_Tick);
             // 

@@ -154,7 +154,7 @@ namespace MileRel
 
         private void btnUninstall_Click(object sender, EventArgs e)
         {
-
+            this.AskRemoveSoftware();
         }
 
         public void AskRemoveSoftware()

@@ -25,6 +25,7 @@ namespace MileRel.Tests
         static readonly string Shortcuts = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Zenrofen");
 
         readonly List<string> messages = new List<string>();
+        readonly TextWriter stdout = Console.Out;
         readonly System.Windows.Forms.Timer answer = new System.Windows.Forms.Timer { Interval = 50 };
 
         public MileRelTests()
@@ -43,6 +44,7 @@ namespace MileRel.Tests
         public void Dispose()
         {
             answer.Dispose();
+            Console.SetOut(stdout);
             foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
                 form.Dispose();
             if (Directory.Exists(Store))
@@ -174,6 +176,57 @@ namespace MileRel.Tests
 
             Install("no URL");
             Assert.Contains("not a valid URL", Assert.Single(messages));
+        }
+    
+        static void AddUninstallEntry()
+        {
+            using (RegistryKey entry = Registry.CurrentUser.CreateSubKey(UninstallKey))
+            {
+                entry.SetValue("DisplayName", "Zenrofen Dashboard");
+                entry.SetValue("UninstallString", "rundll32.exe dfshim.dll,ShArpMaintain Dashboard.application");
+            }
+        }
+
+        [Fact]
+        public void WatchSwitchesTheButtonsByTheUninstallEntry()
+        {
+            AddUninstallEntry();
+            MileRel form = Open();
+            Pump(() => Get(form, "btnUninstall").Enabled);
+            Assert.False(Get(form, "btnInstall").Enabled);
+
+            Registry.CurrentUser.DeleteSubKeyTree(UninstallKey);
+            Pump(() => Get(form, "btnInstall").Enabled);
+            Assert.False(Get(form, "btnUninstall").Enabled);
+        }
+
+        [Fact]
+        public void UninstallStartsTheMaintenanceWithTheEntrysArguments()
+        {
+            var console = new StringWriter();
+            Console.SetOut(console);
+            MileRel form = Open();
+            form.AskRemoveSoftware();
+            Assert.Equal("", console.ToString());
+
+            AddUninstallEntry();
+            Pump(() => Get(form, "btnUninstall").Enabled);
+            Click(form, "btnUninstall");
+            Assert.Contains("uninstallString:  dfshim.dll,ShArpMaintain Dashboard.application", console.ToString());
+            Assert.DoesNotContain("Start process failed", console.ToString());
+        }
+
+        [Fact]
+        public void StartApplicationRunsTheShortcut()
+        {
+            MileRel form = Open();
+            form.InstallationStatus = MileRel.InstallationStates.DONE;
+            Assert.Throws<System.ComponentModel.Win32Exception>(() => Click(form, "btnInstall"));
+
+            Install(Server + "Dashboard.application");
+            form = Open();
+            form.InstallationStatus = MileRel.InstallationStates.DONE;
+            Click(form, "btnInstall");
         }
     }
 }
