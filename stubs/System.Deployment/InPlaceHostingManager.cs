@@ -55,20 +55,17 @@ namespace System.Deployment.Application
 
         public void AssertApplicationRequirements(bool grantApplicationTrust)
         {
-            if (manifest == null)
-                throw new InvalidOperationException("The deployment manifest has not been read yet.");
-            var runtimes = Named("compatibleFrameworks").Elements().Select(f => new Version((string)Attribute(f, "supportedRuntime")));
-            if (runtimes.Any() && runtimes.Min() > Environment.Version)
-                throw new InvalidOperationException("The application needs runtime " + runtimes.Min() + "; this is " + Environment.Version + ".");
+            // The oldest runtime that the manifest names; null, which is never newer, when it names none.
+            Version needed = Named("compatibleFrameworks").Elements().Select(f => new Version((string)Attribute(f, "supportedRuntime"))).Min();
+            if (needed > Environment.Version)
+                throw new InvalidOperationException("The application needs runtime " + needed + "; this is " + Environment.Version + ".");
         }
 
         public void DownloadApplicationAsync()
         {
-            if (manifest == null)
-                throw new InvalidOperationException("The deployment manifest has not been read yet.");
+            var files = Named("dependentAssembly").ToList();
             RunAsync(caller =>
             {
-                var files = Named("dependentAssembly").ToList();
                 long total = Math.Max(1, files.Sum(f => (long?)Attribute(f, "size") ?? 0)), done = 0;
                 Directory.CreateDirectory(store);
                 foreach (XElement file in files)
@@ -112,6 +109,8 @@ namespace System.Deployment.Application
 
         private System.Collections.Generic.IEnumerable<XElement> Named(string localName)
         {
+            if (manifest == null)
+                throw new InvalidOperationException("The deployment manifest has not been read yet.");
             return manifest.Descendants().Where(e => e.Name.LocalName == localName);
         }
 
