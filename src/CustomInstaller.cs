@@ -25,16 +25,19 @@ namespace MileRel
             catch (UriFormatException ex)
             {
                 System.Windows.Forms.MessageBox.Show("Cannot install the application: The deployment manifest URL supplied is not a valid URL. Error: " + ex.Message);
+                installer.InstallationStatus = MileRel.InstallationStates.ACCEPTED_EULA;
                 return;
             }
             catch (PlatformNotSupportedException ex)
             {
                 System.Windows.Forms.MessageBox.Show("Cannot install the application: This program requires Windows XP or higher. Error: " + ex.Message);
+                installer.InstallationStatus = MileRel.InstallationStates.ACCEPTED_EULA;
                 return;
             }
             catch (ArgumentException ex)
             {
                 System.Windows.Forms.MessageBox.Show("Cannot install the application: The deployment manifest URL supplied is not a valid URL. Error: " + ex.Message);
+                installer.InstallationStatus = MileRel.InstallationStates.ACCEPTED_EULA;
                 return;
             }
 
@@ -49,8 +52,8 @@ namespace MileRel
         }
 
         /// <summary>
-        /// Runs when the manifest fetch finishes. On any error it shows a message and returns, so
-        /// nothing is downloaded and the install state is left as it was.
+        /// Runs when the manifest fetch finishes. On any error it shows a message, returns to
+        /// ACCEPTED_EULA so Install can be clicked again, and nothing is downloaded.
         /// </summary>
         private void iphm_GetManifestCompleted(object sender, System.Deployment.Application.GetManifestCompletedEventArgs e)
         {
@@ -74,6 +77,7 @@ namespace MileRel
                     " In internet explorer go to Tools->Internet Options->Connections->LAN settings->use proxy server\n" +
                     " If you do not know which proxy to use, contact your network administrator.\n" +
                     " Error details: " + error);
+                installer.InstallationStatus = MileRel.InstallationStates.ACCEPTED_EULA;
 
                 return;
             }
@@ -91,6 +95,7 @@ namespace MileRel
             {
                 System.Windows.Forms.MessageBox.Show("An error occurred while verifying the application. " + "\n" +
                     "Error: " + ex.Message + "\n" + " Try updating your windows installation");
+                installer.InstallationStatus = MileRel.InstallationStates.ACCEPTED_EULA;
                 return;
             }
             #endregion
@@ -121,21 +126,22 @@ namespace MileRel
             catch (Exception ex)
             {
                 System.Windows.Forms.MessageBox.Show("Cannot initiate download of application. Error: " + ex.Message);
-                // Going through the property refreshes the GUI, so the button becomes "Start
-                // application".
-                installer.InstallationStatus = MileRel.InstallationStates.DONE;
+                // Going through the property refreshes the GUI, so the button becomes "Install"
+                // again.
+                installer.InstallationStatus = MileRel.InstallationStates.ACCEPTED_EULA;
             }
 
         }
         /// <summary>
         /// On success InstallComplete asks whether to start the application and then ends the
-        /// process. On error only a message is shown.
+        /// process. On error a message is shown and the state returns to ACCEPTED_EULA.
         /// </summary>
         private void iphm_DownloadApplicationCompleted(object sender, System.Deployment.Application.DownloadApplicationCompletedEventArgs e)
         {
             if (e.Error != null)
             {
                 System.Windows.Forms.MessageBox.Show("Could not download and install application. Error: " + e.Error.Message);
+                installer.InstallationStatus = MileRel.InstallationStates.ACCEPTED_EULA;
             }
             else
             {

@@ -11,8 +11,8 @@ namespace MileRel
     public partial class MileRel : Form
     {
         /// <summary>
-        /// The states are reached in declared order. btnInstall_Click moves START to ACCEPTED_EULA
-        /// to INSTALLING, and DONE is set from outside this class.
+        /// btnInstall_Click moves START to ACCEPTED_EULA to INSTALLING. A failed install moves
+        /// back to ACCEPTED_EULA from outside this class.
         /// </summary>
         public enum InstallationStates
         {
@@ -209,10 +209,12 @@ namespace MileRel
 
                 if (displayName == "Zenrofen Dashboard")
                 {
+                    regUninstall.Close();
                     return uninstallString;
                 }
             }
 
+            regUninstall.Close();
             return null;
         }
 

@@ -174,7 +174,7 @@ namespace MileRel.Tests
             Assert.Contains("Make sure you are connected to the internet", Assert.Single(messages));
             Assert.DoesNotContain("Application Name", Get(form, "lblLog").Text);
 
-            Install("no URL");
+            Assert.Equal(MileRel.InstallationStates.ACCEPTED_EULA, Install("no URL").InstallationStatus);
             Assert.Contains("not a valid URL", Assert.Single(messages));
         }
     
