@@ -52,8 +52,7 @@ namespace MileRel
             // Set the form's icon.
             try
             {
-                Icon resourceIcon = global::MileRel.Properties.Resources.Zenrofen_Logo_small;
-                this.Icon = resourceIcon;
+                this.Icon = global::MileRel.Properties.Resources.Zenrofen_Logo_small;
             }
             catch (Exception)
             {
@@ -178,7 +177,7 @@ namespace MileRel
             try
             {
                 Console.WriteLine("uninstallString: " + uninstallString);
-                var proc = Process.Start(processRemove);
+                Process.Start(processRemove);
             }
             catch (Exception ex)
             {
